@@ -55,7 +55,7 @@ namespace DocumentScanner
             header.Controls.Add(lblSub);
 
             // Positioned by fixed coordinates inside body, so body's Padding does not move it.
-            _txtLicense = new TextBox { Font = new Font("Consolas", 15f, FontStyle.Bold), TextAlign = HorizontalAlignment.Center, Location = new Point(28,115), Size = new Size(464, 40), BackColor = Color.White, ForeColor = Color.FromArgb(0,80,160), BorderStyle = BorderStyle.FixedSingle, PlaceholderText = "XXXX-XXXX-XXXX-XXXX" };
+            _txtLicense = new TextBox { Font = new Font("Consolas", 15f, FontStyle.Bold), TextAlign = HorizontalAlignment.Center, Location = new Point(28,115), Size = new Size(464, 40), BackColor = Color.White, ForeColor = Color.FromArgb(0,80,160), BorderStyle = BorderStyle.FixedSingle };
             // Lets Enter submit straight from the key box, without moving focus to the button
             // first.
             _txtLicense.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) DoActivate(); };

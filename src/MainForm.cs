@@ -300,9 +300,7 @@ public class MainForm : Form
 
         // Dashboard & Help
         var btnWeb = MakeToolbarButton(IconId.Globe, "scanportal.example", Color.FromArgb(0, 120, 200), ref x);
-        // UseShellExecute is required on .NET 8 for Process.Start to open a URL in the default
-        // browser.
-        btnWeb.Click += (_, _) => Process.Start(new ProcessStartInfo("https://scanportal.example") { UseShellExecute = true });
+        btnWeb.Click += (_, _) => OpenWithDefaultProgram("https://scanportal.example");
 
         _btnStart.TabStop = true;
         _btnScan.TabStop = true;
@@ -1320,7 +1318,13 @@ public class MainForm : Form
         menu.Items.Add("🗑 Delete Scan", null, (_, _) => {
             if (MessageBox.Show("Delete this scanned page?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
+                // The page leaves every place the drag-drop reorder keeps in step, so the grid's
+                // indexes still match the lists and the output.
+                int idx = _thumbnailGrid.Controls.GetChildIndex(pb);
                 _thumbnailGrid.Controls.Remove(pb);
+                _pdfService.RemovePage(idx, _sessionFiles[idx]);
+                _sessionBitmaps.RemoveAt(idx);
+                _sessionFiles.RemoveAt(idx);
             }
         });
 
@@ -1454,6 +1458,8 @@ public class MainForm : Form
             // If EndSession throws, the state stays as it was and the session remains open for
             // another try.
             _pdfService.EndSession();
+            // The pages are saved, so no temp copies are left to offer for recovery.
+            _pdfService.Reset();
             _state = AppState.Idle;
             _sessionBitmaps.Clear();
             _sessionFiles.Clear();
@@ -1494,8 +1500,19 @@ public class MainForm : Form
         // A path that no longer exists is ignored silently.
         if (File.Exists(path))
         {
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            OpenWithDefaultProgram(path);
         }
+    }
+
+    /// <summary>
+    /// Opens a file or URL with the desktop's default program. Windows' shell does that itself;
+    /// elsewhere it goes to xdg-open, which Mono's shell execute fails to start.
+    /// </summary>
+    private static void OpenWithDefaultProgram(string target)
+    {
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", $"\"{target}\"") { UseShellExecute = false }
+            : new ProcessStartInfo(target) { UseShellExecute = true });
     }
 
     // ── UI State ──
@@ -1557,7 +1574,7 @@ public class MainForm : Form
         // Marshals itself onto the UI thread when called from a worker, then clamps, so 105 shows
         // as 100 and -5 as 0.
         if (InvokeRequired) { Invoke(() => SetProgress(value)); return; }
-        int v = Math.Clamp(value, 0, 100);
+        int v = Math.Max(0, Math.Min(value, 100));
         _overlayBar.Value = v;
         _lblProgressPerc.Text = $"{v}%";
         _tsProgress.Value = v;
@@ -1658,9 +1675,9 @@ public class MainForm : Form
             }
 
             SetStatus("⟳ Activating...", Colors.WarningColor);
-            // permanent: true is passed on activation, and only a successful activation fills the
+            // saveLicense: true is passed on activation, and only a successful activation fills the
             // dashboard.
-            if (await _authService.LoginAsync(dlg.LicenseKey, permanent: true))
+            if (await _authService.LoginAsync(dlg.LicenseKey, saveLicense: true))
             {
                 UpdateDashboard();
                 SetStatus($"✓ Welcome, {_authService.UserName}", Colors.SuccessColor);

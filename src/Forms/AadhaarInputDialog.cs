@@ -97,8 +97,7 @@ namespace DocumentScanner.Forms
                 Font         = new System.Drawing.Font("Consolas", 16F, FontStyle.Bold),
                 BackColor    = Color.White,
                 ForeColor    = Color.FromArgb(40, 40, 40),
-                BorderStyle  = BorderStyle.FixedSingle,
-                PlaceholderText = "e.g. 123456789012"
+                BorderStyle  = BorderStyle.FixedSingle
             };
             _txtAadhaar.TextChanged += OnAadhaarTextChanged;
             Controls.Add(_txtAadhaar);

@@ -19,8 +19,13 @@ public class AuthService
     /// </summary>
     private static readonly HttpClient _httpClient = new()
     {
-        BaseAddress = new Uri("https://scan-api.example/api/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("SCAN_API_URL") ?? "https://scan-api.example/api/"),
     };
+
+    /// <summary>
+    /// The vendor API's client, for the other services that call it; SCAN_API_URL sets its base.
+    /// </summary>
+    internal static HttpClient Client => _httpClient;
 
     /// <summary>
     /// Null until a login succeeds; IsAuthenticated depends only on this.

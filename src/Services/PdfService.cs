@@ -224,6 +224,18 @@ namespace DocumentScanner.Services
             _sessionPages.Insert(targetIndex, item);
         }
 
+        /// <summary>
+        /// Drops a deleted page from the output: its buffered copy in SingleFile mode, its file in
+        /// SeparateFiles mode. The counter stays, so later pages keep new file names.
+        /// </summary>
+        public void RemovePage(int index, string path)
+        {
+            if (CurrentMode == SaveMode.SingleFile)
+                _sessionPages.RemoveAt(index);
+            else
+                File.Delete(path);
+        }
+
         // ----------------------------------------------------------------
         // PRIVATE HELPERS
         // ----------------------------------------------------------------

@@ -1,5 +1,5 @@
 /*
- * Cleans up scanned bitmaps in three independent steps: a colour-matrix contrast boost, skew
+ * Cleans up scanned bitmaps in three independent steps: a contrast boost, skew
  * correction and a blank-page test. Each public method returns a new bitmap or a verdict and
  * leaves the input untouched, so the caller owns any bitmap returned. Deskew finds the angle by
  * rotating a quarter-size copy through candidate angles. It scores how strongly dark pixels bunch
@@ -19,39 +19,49 @@ namespace DocumentScanner.Services
     public class ProcessingService
     {
         /// <summary>
-        /// Enhances image contrast using a ColorMatrix.
+        /// Enhances image contrast pixel by pixel.
         /// </summary>
         public System.Drawing.Bitmap EnhanceContrast(System.Drawing.Bitmap original)
         {
             // The output is always 32-bit ARGB at the input's pixel size, whatever the input's
-            // pixel format.
+            // pixel format. Drawing into a rectangle of the same size keeps pixels one-to-one.
             var enhanced = new System.Drawing.Bitmap(original.Width, original.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            // Matrix effect on a 0 to 1 scale: each RGB channel is multiplied by 1.5 and has 0.1
-            // subtracted, alpha unchanged, with results clamped. For example, 0.5 becomes 0.65,
-            // 0.2 stays 0.2 and 0.8 reaches 1.0.
             using (var g = System.Drawing.Graphics.FromImage(enhanced))
             {
-                // Standard contrast booster for OCR
-                var matrix = new System.Drawing.Imaging.ColorMatrix(new[]
-                {
-                    new[] { 1.5f, 0, 0, 0, 0 },
-                    new[] { 0, 1.5f, 0, 0, 0 },
-                    new[] { 0, 0, 1.5f, 0, 0 },
-                    new[] { 0, 0, 0, 1f, 0 },
-                    new[] { -0.1f, -0.1f, -0.1f, 0, 1 }
-                });
+                g.DrawImage(original, new System.Drawing.Rectangle(0, 0, original.Width, original.Height),
+                            0, 0, original.Width, original.Height, System.Drawing.GraphicsUnit.Pixel);
+            }
 
-                using (var attributes = new System.Drawing.Imaging.ImageAttributes())
+            // Effect on a 0 to 1 scale: each RGB channel is multiplied by 1.5 and has 0.1
+            // subtracted, alpha unchanged, with results clamped. For example, 0.5 becomes 0.65,
+            // 0.2 stays 0.2 and 0.8 reaches 1.0. It is done here rather than by a ColorMatrix,
+            // since Mono's GDI+ wraps a matrix's negative results round to light instead of
+            // clamping them, which turns black text white.
+            var rect = new System.Drawing.Rectangle(0, 0, enhanced.Width, enhanced.Height);
+            var data = enhanced.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            try
+            {
+                int[] pixels = new int[enhanced.Width * enhanced.Height];
+                Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                for (int i = 0; i < pixels.Length; i++)
                 {
-                    attributes.SetColorMatrix(matrix);
-                    // Drawing into a rectangle of the same size keeps pixels one-to-one, so only
-                    // colours change.
-                    g.DrawImage(original, new System.Drawing.Rectangle(0, 0, original.Width, original.Height),
-                                0, 0, original.Width, original.Height, System.Drawing.GraphicsUnit.Pixel, attributes);
+                    int argb = pixels[i];
+                    pixels[i] = (argb & unchecked((int)0xFF000000)) | (Boost(argb >> 16) << 16) | (Boost(argb >> 8) << 8) | Boost(argb);
                 }
+                Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+            }
+            finally
+            {
+                enhanced.UnlockBits(data);
             }
             return enhanced;
         }
+
+        /// <summary>
+        /// One channel byte through the contrast formula: 1.5 times, less 0.1 of full scale,
+        /// clamped to 0 to 255.
+        /// </summary>
+        private static int Boost(int channel) => Math.Max(0, Math.Min(255, (int)((channel & 0xFF) * 1.5 - 25.5)));
 
         /// <summary>
         /// Auto-deskews an image by detecting the skew angle and rotating.
@@ -158,12 +168,13 @@ namespace DocumentScanner.Services
 
         /// <summary>
         /// Rotates about the image centre onto a canvas of the same size, so corners that swing
-        /// outside the frame are cut off. The source resolution is copied so DPI metadata survives.
+        /// outside the frame are cut off. The source resolution is copied so DPI metadata survives;
+        /// a source with none (0 DPI under Mono) keeps the default, as SetResolution refuses 0.
         /// </summary>
         private System.Drawing.Bitmap RotateImage(System.Drawing.Bitmap bmp, float angle)
         {
             var rotatedBmp = new System.Drawing.Bitmap(bmp.Width, bmp.Height);
-            rotatedBmp.SetResolution(bmp.HorizontalResolution, bmp.VerticalResolution);
+            if (bmp.HorizontalResolution > 0) rotatedBmp.SetResolution(bmp.HorizontalResolution, bmp.VerticalResolution);
 
             using (var g = System.Drawing.Graphics.FromImage(rotatedBmp))
             {

@@ -180,18 +180,18 @@ using DocumentScanner.Services;
 
         /// <summary>
         /// The device is released before the manager, and both are nulled, so a second Dispose does
-        /// nothing.
+        /// nothing. Only COM objects are released; ReleaseComObject throws for any other object.
         /// </summary>
         public void Dispose()
         {
             if (_connectedDevice != null)
             {
-                Marshal.ReleaseComObject(_connectedDevice);
+                if (Marshal.IsComObject(_connectedDevice)) Marshal.ReleaseComObject(_connectedDevice);
                 _connectedDevice = null;
             }
             if (_deviceManager != null)
             {
-                Marshal.ReleaseComObject(_deviceManager);
+                if (Marshal.IsComObject(_deviceManager)) Marshal.ReleaseComObject(_deviceManager);
                 _deviceManager = null;
             }
         }

@@ -1,0 +1,10 @@
+/*
+ * Stand-in for WIA.DeviceManager: lists the one stand-in scanner device.
+ */
+namespace WIA
+{
+    public class DeviceManager
+    {
+        public DeviceInfos DeviceInfos { get; } = new DeviceInfos();
+    }
+}

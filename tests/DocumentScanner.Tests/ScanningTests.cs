@@ -1,0 +1,75 @@
+/*
+ * Jobs 4 to 7: sessions on the stand-in scanner, the WIA dialog entry, the feeder loop, blank
+ * pages and auto-scan. Every test also closes the window, and the station fails it when closing
+ * raises anything.
+ */
+namespace DocumentScanner.Tests;
+
+public class ScanningTests
+{
+    private static string[] Saved(Station station, string id) =>
+        Directory.GetFiles(Path.Combine(station.Output, id)).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+
+    [Fact]
+    public void ScanWithAdfSavesEveryPageOfTheFeeder()
+    {
+        var station = new Station();
+        station.AddPage("p1.png", "2345 6789 0123");
+        station.AddPage("p2.png", "Second page");
+        station.AddPage("p3.png", "Third page");
+        station.Run(async () =>
+        {
+            await station.StartOnDevice();
+            await station.Click("_btnScan");
+            Assert.Equal("Pages Saved: 3", station.Label("_lblPages"));
+        });
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123-2.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+        Assert.Equal(1, TestApi.Charges);
+    }
+
+    [Fact]
+    public void DialogEntryScansOnePage()
+    {
+        var station = new Station();
+        station.AddPage("p1.png", "2345 6789 0123");
+        station.AddPage("p2.png", "Second page");
+        station.Run(async () =>
+        {
+            await station.LoggedIn();
+            await station.Click("_btnStart");
+            await station.Click("_btnScan");
+        });
+        Assert.Equal(new[] { "234567890123.pdf" }, Saved(station, "234567890123"));
+    }
+
+    [Fact]
+    public void SkipBlankDropsABlankPage()
+    {
+        var station = new Station();
+        station.AddPage("p1.png", "2345 6789 0123");
+        station.AddPage("p2.png");
+        station.AddPage("p3.png", "Third page");
+        station.Run(async () =>
+        {
+            station.Get<CheckBox>("_chkSkipBlank").Checked = true;
+            await station.StartOnDevice();
+            await station.Click("_btnScan");
+        });
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+    }
+
+    [Fact]
+    public void AutoScanStopsWhenThePaperRunsOut()
+    {
+        var station = new Station();
+        station.AddPage("p1.png", "2345 6789 0123");
+        station.AddPage("p2.png", "Second page");
+        station.Run(async () =>
+        {
+            await station.StartOnDevice();
+            await station.Key(Keys.Control | Keys.Shift | Keys.A);
+            Assert.StartsWith("✗ Auto-scan Error: Acquisition failed", station.Status);
+        });
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+    }
+}
