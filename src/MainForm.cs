@@ -1319,12 +1319,16 @@ public class MainForm : Form
             if (MessageBox.Show("Delete this scanned page?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 // The page leaves every place the drag-drop reorder keeps in step, so the grid's
-                // indexes still match the lists and the output.
+                // indexes still match the lists and the output. After Finish the lists are empty
+                // and the saved output stays.
                 int idx = _thumbnailGrid.Controls.GetChildIndex(pb);
                 _thumbnailGrid.Controls.Remove(pb);
-                _pdfService.RemovePage(idx, _sessionFiles[idx]);
-                _sessionBitmaps.RemoveAt(idx);
-                _sessionFiles.RemoveAt(idx);
+                if (idx < _sessionFiles.Count)
+                {
+                    _pdfService.RemovePage(idx, _sessionFiles[idx]);
+                    _sessionBitmaps.RemoveAt(idx);
+                    _sessionFiles.RemoveAt(idx);
+                }
             }
         });
 
