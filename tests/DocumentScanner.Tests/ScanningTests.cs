@@ -7,9 +7,6 @@ namespace DocumentScanner.Tests;
 
 public class ScanningTests
 {
-    private static string[] Saved(Station station, string id) =>
-        Directory.GetFiles(Path.Combine(station.Output, id)).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-
     [Fact]
     public void ScanWithAdfSavesEveryPageOfTheFeeder()
     {
@@ -23,7 +20,7 @@ public class ScanningTests
             await station.Click("_btnScan");
             Assert.Equal("Pages Saved: 3", station.Label("_lblPages"));
         });
-        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123-2.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123-2.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
         Assert.Equal(1, TestApi.Charges);
     }
 
@@ -39,7 +36,7 @@ public class ScanningTests
             await station.Click("_btnStart");
             await station.Click("_btnScan");
         });
-        Assert.Equal(new[] { "234567890123.pdf" }, Saved(station, "234567890123"));
+        Assert.Equal(new[] { "234567890123.pdf" }, station.Saved("234567890123"));
     }
 
     [Fact]
@@ -55,7 +52,7 @@ public class ScanningTests
             await station.StartOnDevice();
             await station.Click("_btnScan");
         });
-        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
     }
 
     [Fact]
@@ -70,6 +67,6 @@ public class ScanningTests
             await station.Key(Keys.Control | Keys.Shift | Keys.A);
             Assert.StartsWith("✗ Auto-scan Error: Acquisition failed", station.Status);
         });
-        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, Saved(station, "234567890123"));
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
     }
 }

@@ -56,7 +56,7 @@ public class SessionTests
             Station.Press(await Station.Dialog("Confirm"), "Yes");
             await Station.Until(() => station.Thumbnails.Length == 1);
         });
-        Assert.Equal(new[] { "234567890123.pdf" }, Directory.GetFiles(Path.Combine(station.Output, "234567890123")).Select(Path.GetFileName));
+        Assert.Equal(new[] { "234567890123.pdf" }, station.Saved("234567890123"));
     }
 
     [Fact]
@@ -78,8 +78,7 @@ public class SessionTests
             Station.Press(await Station.Dialog("Session Recovery"), "Yes");
             await Station.Until(() => station.Status == "✓ Session recovered");
         });
-        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" },
-            Directory.GetFiles(Path.Combine(station.Output, "234567890123")).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+        Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
     }
 
     [Fact]

@@ -185,6 +185,10 @@ internal sealed class Station
         page.Save(Path.Combine(Pages, name), System.Drawing.Imaging.ImageFormat.Png);
     }
 
+    /// <summary>The file names saved under the ID's folder of the output, in name order.</summary>
+    public string[] Saved(string id) =>
+        Directory.GetFiles(Path.Combine(Output, id)).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+
     /// <summary>The text of a PDF as pdftotext reads it.</summary>
     public static string PdfText(string pdf)
     {
