@@ -67,9 +67,15 @@ internal sealed class Station
             {
                 if (e.Exception.StackTrace?.Contains("DocumentScanner.") == true) _failure ??= e.Exception;
             };
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            ready.SetResult(SynchronizationContext.Current);
-            while (true) Application.Run();
+            var context = new WindowsFormsSynchronizationContext();
+            ready.SetResult(context);
+            while (true)
+            {
+                // Mono's Application.Run leaves a plain context behind when Application.Exit ends
+                // it, which would send the next window's awaits to the thread pool.
+                SynchronizationContext.SetSynchronizationContext(context);
+                Application.Run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
