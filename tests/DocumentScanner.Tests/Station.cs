@@ -61,12 +61,7 @@ internal sealed class Station
         var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            // Mono's own paint code now and then fails for a window that is closing; only what
-            // the program's code throws counts.
-            Application.ThreadException += (_, e) =>
-            {
-                if (e.Exception.StackTrace?.Contains("DocumentScanner.") == true) _failure ??= e.Exception;
-            };
+            Application.ThreadException += (_, e) => _failure ??= e.Exception;
             var context = new WindowsFormsSynchronizationContext();
             ready.SetResult(context);
             while (true)
