@@ -158,6 +158,9 @@ public class MainForm : Form
         // first await, not after login finishes.
         Shown += (s, e) =>
         {
+            // Measured again once shown: under Mono the measurement in InitializeComponent does
+            // not grow the settings bar for its wrapped row.
+            AdjustLayoutForWidth();
             TryLogin();
             TryRecoverSession();
         };
@@ -891,7 +894,9 @@ public class MainForm : Form
         _splitContainer.Panel2.Controls.Add(previewPlaceholder);
         _previewBox.BringToFront();
 
+        // Brought to the front so it is docked last and fills only what the bars leave.
         Controls.Add(_splitContainer);
+        _splitContainer.BringToFront();
     }
 
     // ── Button factory ──
@@ -1556,11 +1561,11 @@ public class MainForm : Form
         _state = scanning ? AppState.Scanning : AppState.SessionActive;
         if (scanning)
         {
-            CenterProgressOverlay();
-            // Shown and raised above the split container. Hiding resets both bars to 0, so the
-            // next run starts empty.
+            // Shown and raised above the split container, then centred, which needs it visible.
+            // Hiding resets both bars to 0, so the next run starts empty.
             _progressOverlay.Visible = true;
             _progressOverlay.BringToFront();
+            CenterProgressOverlay();
             _tsProgress.Visible = true;
         }
         else

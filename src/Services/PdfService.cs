@@ -137,9 +137,10 @@ namespace DocumentScanner.Services
         /// </summary>
         public void Reset()
         {
-            // Only session fields and temp files are cleared; CurrentMode keeps its last value
-            // until the next StartSession.
+            // Session fields, buffered pages and temp files are cleared; CurrentMode keeps its
+            // last value until the next StartSession.
             _aadhaar = null;
+            _sessionPages.Clear();
             _sessionFolder = null;
             _pageCount = 0;
             _multiPageDoc?.Dispose();

@@ -12,7 +12,6 @@ public class OcrTests
     public void ScanSavesASearchablePdfUnderTheNumberThatLocalOcrFinds()
     {
         var station = new Station();
-        TestApi.OcrText = "9876 5432 1098";
         station.AddPage("p1.png", "Name: Test Person", "2345 6789 0123");
         station.Run(async () =>
         {
@@ -28,8 +27,7 @@ public class OcrTests
     public void WithoutLocalOcrTheCloudFallbackReadsTheNumber()
     {
         var station = new Station();
-        TestApi.OcrText = "Name: Test Person\n3456-7890-1234\n";
-        station.AddPage("p1.png", "No number on this page");
+        station.AddPage("p1.png", "Name: Test Person", "3456-7890-1234");
         string path = Environment.GetEnvironmentVariable("PATH")!;
         Environment.SetEnvironmentVariable("PATH", Station.NewFolder("empty"));
         try
@@ -49,14 +47,13 @@ public class OcrTests
     }
 
     [Theory]
-    [InlineData("Government of India\nDOB: 01/01/1990", null)]
+    [InlineData("Government of India|DOB: 01/01/1990", null)]
     [InlineData("1234 5678 9012", null)]
-    [InlineData("VID 0234 5678 9012 and 5678-9012-3456", "567890123456")]
+    [InlineData("VID 0234 5678 9012 and|5678-9012-3456", "567890123456")]
     public async Task NumberRuleTakesTheFirstTwelveDigitsThatCannotStartWithZeroOrOne(string text, string? expected)
     {
         new Station(licensed: false);
-        TestApi.OcrText = text;
-        using var page = new Bitmap(40, 40);
+        using var page = Station.Page(text.Split('|'));
         Assert.Equal(expected, await new OcrService("").ExtractAadhaarWebAsync(page));
     }
 

@@ -43,6 +43,28 @@ public class SessionTests
     }
 
     [Fact]
+    public void FinishWithNoPageAfterASinglePdfSessionReturnsToIdleAndWritesNothing()
+    {
+        var station = new Station();
+        station.AddPage("p1.png", "2345 6789 0123");
+        station.Run(async () =>
+        {
+            await station.LoggedIn();
+            station.Get<ComboBox>("_cmbSaveMode").SelectedIndex = 1;
+            station.Get<ComboBox>("_cmbScanner").SelectedIndex = 1;
+            await station.Click("_btnStart");
+            await station.Click("_btnScan");
+            await station.Click("_btnFinish");
+            File.Delete(Path.Combine(station.Output, "234567890123", "234567890123.pdf"));
+            await station.Click("_btnStart");
+            await station.Click("_btnFinish");
+            Assert.Equal("✓ Session finished", station.Status);
+            Assert.True(station.Get<Button>("_btnStart").Enabled);
+        });
+        Assert.Empty(station.Saved("234567890123"));
+    }
+
+    [Fact]
     public void DeleteScanInSeparateModeRemovesThePagesFile()
     {
         var station = new Station();

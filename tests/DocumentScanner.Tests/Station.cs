@@ -172,10 +172,10 @@ internal sealed class Station
     public static IEnumerable<Control> Controls(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
-    /// <summary>Writes a page image into the paper folder: dark text lines on white.</summary>
-    public void AddPage(string name, params string[] lines)
+    /// <summary>A page image: dark text lines on white.</summary>
+    public static Bitmap Page(params string[] lines)
     {
-        using var page = new Bitmap(1240, 1754);
+        var page = new Bitmap(1240, 1754);
         using (var g = Graphics.FromImage(page))
         using (var font = new Font("DejaVu Sans", 40))
         {
@@ -183,6 +183,13 @@ internal sealed class Station
             for (int i = 0; i < lines.Length; i++)
                 g.DrawString(lines[i], font, Brushes.Black, 120, 200 + i * 120);
         }
+        return page;
+    }
+
+    /// <summary>Writes a page image into the paper folder.</summary>
+    public void AddPage(string name, params string[] lines)
+    {
+        using var page = Page(lines);
         page.Save(Path.Combine(Pages, name), System.Drawing.Imaging.ImageFormat.Png);
     }
 

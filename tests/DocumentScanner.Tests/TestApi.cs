@@ -1,7 +1,9 @@
 /*
  * The vendor web API as the tests need it, on loopback: it grants or refuses the licence and
- * counts credits as the test sets them, and answers OCR with the text the test gives.
+ * counts credits as the test sets them, and answers OCR with what tesseract reads off the posted
+ * page.
  */
+using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -15,7 +17,10 @@ internal static class TestApi
     public static int Credits = 5;
     public static int CreditsUsed;
     public static int Charges;
-    public static string OcrText = "";
+
+    /// <summary>Found before a test empties PATH to take local OCR away.</summary>
+    private static readonly string Tesseract = Environment.GetEnvironmentVariable("PATH")!.Split(':')
+        .Select(dir => Path.Combine(dir, "tesseract")).First(File.Exists);
 
     static TestApi()
     {
@@ -30,13 +35,12 @@ internal static class TestApi
         new Thread(() => { while (true) Handle(listener.GetContext()); }) { IsBackground = true }.Start();
     }
 
-    public static void Reset(bool grantLicence = true, int credits = 5, string ocrText = "")
+    public static void Reset(bool grantLicence = true, int credits = 5)
     {
         GrantLicence = grantLicence;
         Credits = credits;
         CreditsUsed = 0;
         Charges = 0;
-        OcrText = ocrText;
     }
 
     private static object User() => new { name = "Test Operator", credits = Credits, credits_used = CreditsUsed, last_scan = $"scan {CreditsUsed}" };
@@ -55,7 +59,7 @@ internal static class TestApi
                 Reply(context, 200, User());
                 break;
             case "ocr":
-                Reply(context, 200, new { text = OcrText });
+                Reply(context, 200, new { text = Ocr(context.Request.InputStream) });
                 break;
             case "login":
                 Reply(context, 401, new { error = "refused" });
@@ -64,6 +68,18 @@ internal static class TestApi
                 Reply(context, 402, new { error = "no credits" });
                 break;
         }
+    }
+
+    private static string Ocr(Stream png)
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"testapi_{Guid.NewGuid():N}.png");
+        using (var fs = File.Create(file)) png.CopyTo(fs);
+        var psi = new ProcessStartInfo(Tesseract, $"\"{file}\" stdout -l eng") { UseShellExecute = false, RedirectStandardOutput = true };
+        using var process = Process.Start(psi)!;
+        string text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        File.Delete(file);
+        return text;
     }
 
     private static void Reply(HttpListenerContext context, int status, object body)
