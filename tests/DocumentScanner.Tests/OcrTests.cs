@@ -19,6 +19,7 @@ public class OcrTests
             await station.Click("_btnScan");
             Assert.Equal("Aadhaar: 234567890123", station.Label("_lblAadhaar"));
         });
+        Assert.Equal(0, TestApi.OcrCalls);
         string pdf = Path.Combine(station.Output, "234567890123", "234567890123.pdf");
         Assert.Contains("2345 6789 0123", Station.PdfText(pdf));
     }

@@ -17,6 +17,7 @@ internal static class TestApi
     public static int Credits = 5;
     public static int CreditsUsed;
     public static int Charges;
+    public static int OcrCalls;
 
     /// <summary>Found before a test empties PATH to take local OCR away.</summary>
     private static readonly string Tesseract = Environment.GetEnvironmentVariable("PATH")!.Split(':')
@@ -41,6 +42,7 @@ internal static class TestApi
         Credits = credits;
         CreditsUsed = 0;
         Charges = 0;
+        OcrCalls = 0;
     }
 
     private static object User() => new { name = "Test Operator", credits = Credits, credits_used = CreditsUsed, last_scan = $"scan {CreditsUsed}" };
@@ -59,6 +61,7 @@ internal static class TestApi
                 Reply(context, 200, User());
                 break;
             case "ocr":
+                OcrCalls++;
                 Reply(context, 200, new { text = Ocr(context.Request.InputStream) });
                 break;
             case "login":
