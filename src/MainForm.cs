@@ -234,7 +234,8 @@ public class MainForm : Form
                 g.FillRectangle(brush, _toolbarPanel.ClientRectangle);
                 // One-pixel border on the bottom edge, separating the toolbar from the settings
                 // bar below.
-                g.DrawLine(new Pen(Colors.BorderColor, 1), 0, _toolbarPanel.Height - 1, _toolbarPanel.Width, _toolbarPanel.Height - 1);
+                using var borderPen = new Pen(Colors.BorderColor, 1);
+                g.DrawLine(borderPen, 0, _toolbarPanel.Height - 1, _toolbarPanel.Width, _toolbarPanel.Height - 1);
             }
         };
 
@@ -381,7 +382,8 @@ public class MainForm : Form
             // IsLight returns true and enabled labels draw in TextPrimary.
             bool parentLight = btn.Parent != null && IsLight(btn.Parent.BackColor);
             Color textCol = btn.Enabled ? (parentLight ? Colors.TextPrimary : Color.White) : Colors.TextLight;
-            g.DrawString(label, btn.Font, new SolidBrush(textCol), textRect, fmt);
+            using (var textBrush = new SolidBrush(textCol))
+                g.DrawString(label, btn.Font, textBrush, textRect, fmt);
 
             if (hover && btn.Enabled)
             {
@@ -437,7 +439,10 @@ public class MainForm : Form
                         // Width is the larger of icon plus 10 and label plus 16. At 76, a label
                         // measuring 90 pixels gives 106, and a short label gives 86.
                         b.Size = new Size(Math.Max(iconSize + 10, bw + 16), iconSize);
+                        // Each button was given its own font, so the one replaced is freed.
+                        var oldFont = b.Font;
                         b.Font = f;
+                        oldFont.Dispose();
                         b.Invalidate();
                     }
                 }
@@ -520,7 +525,8 @@ public class MainForm : Form
                 // A solid square inset 8 pixels on each side; a 41-pixel icon rect gives a
                 // 25-by-25 square.
                 var frect = Rectangle.Inflate(rect, -8, -8);
-                g.FillRectangle(new SolidBrush(fg), frect);
+                using (var brush = new SolidBrush(fg))
+                    g.FillRectangle(brush, frect);
                 break;
             case IconId.Bolt:
                 // Four points that FillPath closes into a zigzag polygon.
@@ -547,8 +553,11 @@ public class MainForm : Form
                 // left third and rises 6 pixels above the body.
                 var folderRect = new Rectangle(rect.Left + 6, rect.Top + 10, rect.Width - 12, rect.Height - 16);
                 var flap = new Rectangle(folderRect.Left, folderRect.Top - 6, folderRect.Width/3, 10);
-                g.FillRectangle(new SolidBrush(fg), folderRect);
-                g.FillRectangle(new SolidBrush(fg), flap);
+                using (var brush = new SolidBrush(fg))
+                {
+                    g.FillRectangle(brush, folderRect);
+                    g.FillRectangle(brush, flap);
+                }
                 break;
             case IconId.Search:
                 // The lens circle sits left of centre by 6 and up by 4 with a radius of a quarter
@@ -574,8 +583,9 @@ public class MainForm : Form
                 // Drawn as a text glyph in a symbol font, centred in the rect, rather than as a
                 // path.
                 using (var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                using (var font = new Font("Segoe UI Symbol", 16F, FontStyle.Bold)) {
-                    g.DrawString("⟳", font, new SolidBrush(fg), new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), fmt);
+                using (var font = new Font("Segoe UI Symbol", 16F, FontStyle.Bold))
+                using (var brush = new SolidBrush(fg)) {
+                    g.DrawString("⟳", font, brush, new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), fmt);
                 }
                 break;
         }
@@ -617,7 +627,8 @@ public class MainForm : Form
         // Bottom border line separating the settings bar from the info bar.
         _settingsBar.Paint += (s, e) =>
         {
-            e.Graphics.DrawLine(new Pen(Colors.BorderColor), 0, _settingsBar.Height - 1, _settingsBar.Width, _settingsBar.Height - 1);
+            using var borderPen = new Pen(Colors.BorderColor);
+            e.Graphics.DrawLine(borderPen, 0, _settingsBar.Height - 1, _settingsBar.Width, _settingsBar.Height - 1);
         };
 
         // FlowLayout inside settings-bar for wrapping and compact layout
@@ -768,7 +779,8 @@ public class MainForm : Form
         };
         _infoBar.Paint += (s, e) =>
         {
-            e.Graphics.DrawLine(new Pen(Colors.BorderColor), 0, _infoBar.Height - 1, _infoBar.Width, _infoBar.Height - 1);
+            using var borderPen = new Pen(Colors.BorderColor);
+            e.Graphics.DrawLine(borderPen, 0, _infoBar.Height - 1, _infoBar.Width, _infoBar.Height - 1);
         };
 
         // User and credit cluster
@@ -1016,7 +1028,11 @@ public class MainForm : Form
         Directory.CreateDirectory(_outputDir);
         _sessionFiles.Clear();
         _sessionBitmaps.Clear();
+        // Disposing the last session's thumbnails frees their images, menus and page bitmaps,
+        // which Clear alone would leave behind.
+        foreach (var thumbnail in _thumbnailGrid.Controls.Cast<Control>().ToList()) thumbnail.Dispose();
         _thumbnailGrid.Controls.Clear();
+        _previewBox.Image?.Dispose();
         _previewBox.Image = null;
 
         // Leaving Idle here enables Scan, Auto and Finish, and locks scanner, mode and folder
@@ -1241,6 +1257,7 @@ public class MainForm : Form
                 if (inputDialog.ShowDialog(this) != DialogResult.OK)
                 {
                     SetStatus("✗ Session Cancelled", Colors.ErrorColor);
+                    image.Dispose();
                     return false;
                 }
                 aadhaar = inputDialog.AadhaarNumber;
@@ -1255,6 +1272,7 @@ public class MainForm : Form
                 MessageBox.Show("You do not have enough credits to proceed. Please recharge your account.",
                     "Insufficient Credits", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 _lblCredits.Text = $"🪙 CREDITS: {_authService.Credits}";
+                image.Dispose();
                 return false;
             }
             // The credit label is refreshed from the service both when a credit is refused and
@@ -1292,6 +1310,8 @@ public class MainForm : Form
         // [^1] is the entry just added; the thumbnail keeps this bitmap, not a copy, as its source
         // for full-size previews.
         AddThumbnail(_sessionBitmaps[^1], path);
+        // Only clones outlive this call, so the bitmap taken over is freed here.
+        image.Dispose();
         _lblPages.Text = $"Pages Saved: {_pdfService.PageCount}";
         SetStatus($"✓ Page {_pdfService.PageCount} saved", Colors.SuccessColor);
         return true;
@@ -1338,12 +1358,15 @@ public class MainForm : Form
         });
 
         pb.ContextMenuStrip = menu;
+        // The thumbnail owns its scaled image, its menu and the page bitmap its previews copy.
+        pb.Disposed += (_, _) => { thumb.Dispose(); menu.Dispose(); image.Dispose(); };
         pb.Click += (_, _) => { _previewBox.Image?.Dispose(); _previewBox.Image = (Bitmap)image.Clone(); };
         
         // Drag and Drop Reordering
-        pb.MouseDown += (s, e) => {
-            // A left-button press starts a drag that carries the picture box itself as the data,
-            // which DragEnter and DragDrop look for.
+        pb.MouseMove += (s, e) => {
+            // Moving with the left button held starts a drag that carries the picture box itself
+            // as the data, which DragEnter and DragDrop look for. A drag begun at the press itself
+            // would swallow the click that previews the page.
             if (e.Button == MouseButtons.Left)
                 pb.DoDragDrop(pb, DragDropEffects.Move);
         };
@@ -1485,11 +1508,12 @@ public class MainForm : Form
     private Bitmap? AcquireImage()
     {
         // Index 0 (the dialog entry) or no selection goes through the WIA dialog, where the DPI
-        // combo does not apply.
-        if (_cmbScanner.SelectedIndex <= 0)
+        // combo does not apply. This runs on a worker thread, so the combos are read on the UI
+        // thread through Invoke.
+        if ((int)Invoke(() => _cmbScanner.SelectedIndex) <= 0)
             return _scannerService.ScanWithDialog();
         // Maps the DPI combo by position; an unexpected index falls back to 300.
-        int dpi = _cmbDpi.SelectedIndex switch { 0 => 150, 1 => 200, 2 => 300, 3 => 400, 4 => 600, _ => 300 };
+        int dpi = (int)Invoke(() => _cmbDpi.SelectedIndex) switch { 0 => 150, 1 => 200, 2 => 300, 3 => 400, 4 => 600, _ => 300 };
         return _scannerService.ScanPage(dpi, 1);
     }
 

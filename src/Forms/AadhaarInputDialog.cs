@@ -174,7 +174,9 @@ namespace DocumentScanner.Forms
                 ? "✓ Valid Aadhaar number."
                 : digits.Length < 12
                     ? $"Enter 12 digits ({digits.Length}/12)."
-                    : "Invalid number. Aadhaar must not start with 0 or 1.";
+                    : digits.Length > 12 || !digits.All(char.IsDigit)
+                        ? "Invalid number. Aadhaar must be exactly 12 digits."
+                        : "Invalid number. Aadhaar must not start with 0 or 1.";
             _lblStatus.ForeColor = valid ? Color.FromArgb(76, 175, 80) : Color.FromArgb(244, 67, 54);
         }
 

@@ -99,8 +99,9 @@ namespace DocumentScanner.Services
             {
                 // Pre-create path for multi-page PDF
                 _multiPagePath = GetFilePath(0);
-                // Pages buffered by an earlier SingleFile session are dropped here so they are not
-                // merged into this one.
+                // Pages buffered by an earlier SingleFile session are freed and dropped here so they
+                // are not merged into this one.
+                _sessionPages.ForEach(page => page.image.Dispose());
                 _sessionPages.Clear();
             }
         }
@@ -140,6 +141,7 @@ namespace DocumentScanner.Services
             // Session fields, buffered pages and temp files are cleared; CurrentMode keeps its
             // last value until the next StartSession.
             _aadhaar = null;
+            _sessionPages.ForEach(page => page.image.Dispose());
             _sessionPages.Clear();
             _sessionFolder = null;
             _pageCount = 0;
@@ -232,7 +234,10 @@ namespace DocumentScanner.Services
         public void RemovePage(int index, string path)
         {
             if (CurrentMode == SaveMode.SingleFile)
+            {
+                _sessionPages[index].image.Dispose();
                 _sessionPages.RemoveAt(index);
+            }
             else
                 File.Delete(path);
         }

@@ -142,8 +142,9 @@ namespace DocumentScanner.Services
                             int g = (argb >> 8) & 0xFF;
                             int b = argb & 0xFF;
                             // A pixel is dark when R+G+B is below 384, that is, when its average
-                            // channel is under 128.
-                            if (r + g + b < 384) sum++; // Dark pixels
+                            // channel is under 128. Corners the rotation leaves outside the page
+                            // are transparent with zero channels, so only opaque pixels count.
+                            if ((argb >> 24) != 0 && r + g + b < 384) sum++; // Dark pixels
                         }
                         rowSums[y] = sum;
                     }

@@ -104,10 +104,9 @@ using DocumentScanner.Services;
                     if (code == "0x80210003") throw new Exception($"Scanner is busy (0x80210003). Please wait or restart the device.", scanEx);
                     throw;
                 }
-                using (var imgMs = new MemoryStream((byte[])imageFile.FileData.BinaryData))
-                {
-                    return new System.Drawing.Bitmap(imgMs);
-                }
+                // GDI+ reads from the stream for as long as the bitmap lives, so the stream is left
+                // open and goes with the bitmap.
+                return new System.Drawing.Bitmap(new MemoryStream((byte[])imageFile.FileData.BinaryData));
             }
             catch (System.Exception scanEx)
             {
@@ -123,7 +122,7 @@ using DocumentScanner.Services;
             // ScanPage.
             if (_connectedDevice == null) return;
             SafeSetProperty(_connectedDevice.Properties, WiaPropertyId.DocumentHandlingSelect, 
-                useAdf ? 2 : 1, // 1=Flat, 2=Feeder
+                useAdf ? 1 : 2, // 1=Feeder, 2=Flat
                 "ADF Selection");
         }
 
@@ -149,15 +148,14 @@ using DocumentScanner.Services;
 
                 if (image == null) return null; // User cancelled
 
-                using (var imgMs = new MemoryStream((byte[])image.FileData.BinaryData))
-                {
-                    return new System.Drawing.Bitmap(imgMs);
-                }
+                // The stream stays open for the bitmap's life, as in ScanPage.
+                return new System.Drawing.Bitmap(new MemoryStream((byte[])image.FileData.BinaryData));
             }
-            catch (COMException)
+            catch (COMException ex)
             {
-                // A COM error gives the same null result as a cancelled dialog.
-                return null;
+                // A cancelled dialog returns null above; a COM error is a device failure, so it is
+                // reported as ScanPage reports one rather than taken for a cancel.
+                throw new Exception($"Acquisition failed: {ex.Message}", ex);
             }
         }
 

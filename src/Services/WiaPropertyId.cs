@@ -13,6 +13,6 @@ namespace DocumentScanner.Services
         public const int VerticalResolution = 6148;
         public const int CurrentIntent = 6146;
         public const int DocumentHandlingSelect = 3088;
-        public const int DocumentHandlingStatus = 3089;
+        public const int DocumentHandlingStatus = 3087;
     }
 }

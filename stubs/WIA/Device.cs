@@ -12,6 +12,6 @@ namespace WIA
         public Items Items { get; } = new Items(new Item());
         public Properties Properties { get; } = new Properties(
             new Property(3088, "Document Handling Select", 1),
-            new Property(3089, "Document Handling Status", () => Paper.HasPaper ? FeedReady : 0));
+            new Property(3087, "Document Handling Status", () => Paper.HasPaper ? FeedReady : 0));
     }
 }

@@ -93,9 +93,13 @@ public class OcrTests
         {
             await station.StartOnDevice();
             station.Get<Button>("_btnScan").PerformClick();
-            Station.Press(await Station.Dialog("AadhaarInputDialog"), "Cancel");
+            var dialog = await Station.Dialog("AadhaarInputDialog");
+            var page = Station.Controls(dialog).OfType<PictureBox>().Single().Image;
+            Station.Press(dialog, "Cancel");
             await station.Scanned();
             Assert.Equal("✗ Session Cancelled", station.Status);
+            // The page the pipeline took over is freed when it ends early.
+            Assert.Throws<ArgumentException>(() => page.Width);
         });
         Assert.Equal(0, TestApi.Charges);
         Assert.Empty(Directory.GetFileSystemEntries(station.Output));

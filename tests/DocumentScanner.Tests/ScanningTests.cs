@@ -3,6 +3,9 @@
  * pages and auto-scan. Every test also closes the window, and the station fails it when closing
  * raises anything.
  */
+using System.Reflection;
+using DocumentScanner.Services;
+
 namespace DocumentScanner.Tests;
 
 public class ScanningTests
@@ -19,6 +22,10 @@ public class ScanningTests
             await station.StartOnDevice();
             await station.Click("_btnScan");
             Assert.Equal("Pages Saved: 3", station.Label("_lblPages"));
+            // WIA's Document Handling Select (3088) is 1 for the feeder, 2 for the flatbed.
+            var device = (WIA.Device)typeof(ScannerService).GetField("_connectedDevice", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .GetValue(station.Get<ScannerService>("_scannerService"));
+            Assert.Equal(1, device.Properties[3088].get_Value());
         });
         Assert.Equal(new[] { "234567890123-1.pdf", "234567890123-2.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
         Assert.Equal(1, TestApi.Charges);

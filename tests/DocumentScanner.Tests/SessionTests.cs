@@ -31,6 +31,10 @@ public class SessionTests
             station.Form.BeginInvoke(() => DeleteScan(station.Thumbnails[1]));
             Station.Press(await Station.Dialog("Confirm"), "Yes");
             await Station.Until(() => station.Thumbnails.Length == 3);
+            // A plain click on the first thumbnail previews its page, the only one with a second line.
+            Station.LeftClick(station.Thumbnails[0]);
+            var preview = (Bitmap)station.Get<PictureBox>("_previewBox").Image;
+            Assert.Contains(Enumerable.Range(120, 200), x => preview.GetPixel(x, 345).R < 128);
             // Alpha, Charlie, Delta: dragging Delta onto Alpha gives Delta, Alpha, Charlie.
             Station.Drag(station.Thumbnails[2], station.Thumbnails[0]);
             await station.Key(Keys.Control | Keys.F);
@@ -54,9 +58,14 @@ public class SessionTests
             station.Get<ComboBox>("_cmbScanner").SelectedIndex = 1;
             await station.Click("_btnStart");
             await station.Click("_btnScan");
+            var thumbnail = station.Thumbnails[0];
+            var page = station.Get<List<Bitmap>>("_sessionBitmaps")[0];
             await station.Click("_btnFinish");
             File.Delete(Path.Combine(station.Output, "234567890123", "234567890123.pdf"));
             await station.Click("_btnStart");
+            // The last session's thumbnails and page bitmaps are freed, not only let go.
+            Assert.True(thumbnail.IsDisposed);
+            Assert.Throws<ArgumentException>(() => page.Width);
             await station.Click("_btnFinish");
             Assert.Equal("✓ Session finished", station.Status);
             Assert.True(station.Get<Button>("_btnStart").Enabled);
@@ -103,16 +112,19 @@ public class SessionTests
         Assert.Equal(new[] { "234567890123-1.pdf", "234567890123.pdf" }, station.Saved("234567890123"));
     }
 
-    [Fact]
-    public void DeskewTurnsAPageDrawnThreeDegreesAskewBackStraight()
+    [Theory]
+    [InlineData(3, 60)]
+    // Few lines: the corners that each trial rotation leaves empty must not count as dark.
+    [InlineData(2, 600)]
+    public void DeskewTurnsAPageDrawnAskewBackStraight(int degrees, int lineGap)
     {
         using var page = new Bitmap(1200, 1600);
         using (var g = Graphics.FromImage(page))
         {
             g.Clear(Color.White);
             g.TranslateTransform(600, 800);
-            g.RotateTransform(3);
-            for (int y = -600; y <= 600; y += 60) g.FillRectangle(Brushes.Black, -450, y, 900, 8);
+            g.RotateTransform(degrees);
+            for (int y = -600; y <= 600; y += lineGap) g.FillRectangle(Brushes.Black, -450, y, 900, 8);
         }
         using var straight = new ProcessingService().Deskew(page);
         // The line nearest the middle sits at the same height at both ends once straight.

@@ -157,6 +157,14 @@ internal sealed class Station
         typeof(Control).GetMethod("OnDragDrop", Private)!.Invoke(target, new object[]
             { new DragEventArgs(new DataObject(source), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move) });
 
+    /// <summary>Presses and releases the left mouse button on a control, as a click does.</summary>
+    public static void LeftClick(Control control)
+    {
+        var wndProc = typeof(Control).GetMethod("WndProc", Private)!;
+        foreach (int msg in new[] { 0x201, 0x202 })
+            wndProc.Invoke(control, new object[] { Message.Create(control.Handle, msg, (IntPtr)1, (IntPtr)((20 << 16) | 20)) });
+    }
+
     /// <summary>Waits for the dialog with this caption or type name and returns it.</summary>
     public static async Task<Form> Dialog(string titleOrType)
     {
