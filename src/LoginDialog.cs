@@ -8,15 +8,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Printing;
-using System.Management;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows.Forms;
-using System.Windows.Forms.Design;
 namespace DocumentScanner
 {
     public class LoginDialog : Form

@@ -12,7 +12,6 @@ namespace DocumentScanner.Services
     using PdfSharp.Drawing;
     using PdfSharp.Pdf;
     using System.IO;
-    using DocumentScanner.Services;
 
     /// <summary>
     /// Save mode: separate PDF per page or all pages in one file.

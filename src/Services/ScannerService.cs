@@ -11,7 +11,6 @@ namespace DocumentScanner.Services
     using System.IO;
     using System.Runtime.InteropServices;
     using WIA;
-using DocumentScanner.Services;
 
     /// <summary>
     /// Handles interaction with the physical scanner via WIA 2.0 COM interop.
