@@ -567,7 +567,7 @@ public class MainForm : Form
                 int cy = rect.Top + rect.Height/2 - 4;
                 int r = Math.Min(rect.Width, rect.Height) / 4;
                 g.DrawEllipse(pen, cx - r, cy - r, r*2, r*2);
-                g.DrawLine(pen, cx + r/1, cy + r/1, rect.Right - 6, rect.Bottom - 6);
+                g.DrawLine(pen, cx + r, cy + r, rect.Right - 6, rect.Bottom - 6);
                 break;
             case IconId.Globe:
                 // An outer circle of radius one third, plus one flattened horizontal ellipse and
@@ -1572,10 +1572,9 @@ public class MainForm : Form
         foreach (var btn in allButtons)
         {
             // Ensure enabled/disabled text colors follow button icon theme
-            var ctrl = (Control)btn;
             // ForeColor follows Enabled here, but the painted labels take their colour from
             // Enabled and the parent's brightness.
-            ctrl.ForeColor = ctrl.Enabled ? Colors.TextPrimary : Colors.TextLight;
+            btn.ForeColor = btn.Enabled ? Colors.TextPrimary : Colors.TextLight;
         }
     }
 

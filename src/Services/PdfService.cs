@@ -315,13 +315,10 @@ namespace DocumentScanner.Services
                         // Size font to fit height, making it searchable without visual clutter
                         var font = new XFont("Segoe UI", h > 0 ? h * 0.8 : 10);
 
-                        // Fully transparent text, still highlightable and searchable
-                        var invisibleBrush = XBrushes.Transparent;
-
                         // Text is anchored at the box's top-left; the transparent brush shows
                         // nothing, but the text stays in the page content for search and
                         // selection.
-                        gfx.DrawString(word.Text, font, invisibleBrush,
+                        gfx.DrawString(word.Text, font, XBrushes.Transparent,
                             new XRect(x, y, w, h),
                             XStringFormats.TopLeft);
                     }

@@ -75,7 +75,7 @@ namespace DocumentScanner.Services
             if (Math.Abs(angle) < 0.1) return (System.Drawing.Bitmap)original.Clone();
 
             // Rotate to correct skew
-            return RotateImage((System.Drawing.Bitmap)original, (float)-angle);
+            return RotateImage(original, (float)-angle);
         }
 
         /// <summary>
