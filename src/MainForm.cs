@@ -658,17 +658,17 @@ public class MainForm : Form
         _settingsFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = false, BackColor = Color.Transparent, Padding = new Padding(0), Margin = new Padding(0) };
         _settingsBar.Controls.Add(_settingsFlow);
 
-        var lblCombo = new Padding(0, 6, 4, 0);
-        var lblCheckbox = new Padding(0, 8, 12, 0);
+        var comboMargin = new Padding(0, 6, 4, 0);
+        var checkBoxMargin = new Padding(0, 8, 12, 0);
 
         AddLabel("Scanner:");
         // Starts empty; RefreshScannerList fills it in step with _scannerIds.
-        _cmbScanner = new ComboBox { Width = 180, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = lblCombo };
+        _cmbScanner = new ComboBox { Width = 180, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = comboMargin };
         _settingsFlow.Controls.Add(_cmbScanner);
         _toolTip.SetToolTip(_cmbScanner, "Select a scanner or use the WIA dialog");
 
         AddLabel("DPI:");
-        _cmbDpi = new ComboBox { Width = 100, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = lblCombo };
+        _cmbDpi = new ComboBox { Width = 100, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = comboMargin };
         // AcquireImage turns the selected index into DPI by position, so this item order must
         // match its switch. Index 2, 300 DPI, is the default.
         _cmbDpi.Items.AddRange(new object[] { "150 DPI", "200 DPI", "300 DPI", "400 DPI", "600 DPI" });
@@ -679,7 +679,7 @@ public class MainForm : Form
         AddSep();
 
         AddLabel("Mode:");
-        _cmbSaveMode = new ComboBox { Width = 148, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = lblCombo };
+        _cmbSaveMode = new ComboBox { Width = 148, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 10F), FlatStyle = FlatStyle.Flat, Margin = comboMargin };
         // Index 0 means separate files and anything else means a single file;
         // ProcessAndSaveImageAsync and TryRecoverSession both read it by index.
         _cmbSaveMode.Items.AddRange(new object[] { "Separate PDFs", "Single multi-page PDF" });
@@ -691,20 +691,20 @@ public class MainForm : Form
 
         // Read on every page, so toggling it mid-session changes the feeder mode for the next
         // acquisition and whether OnScanPage keeps looping.
-        _chkUseAdf = new CheckBox { Text = "ADF Feeder", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = lblCheckbox };
+        _chkUseAdf = new CheckBox { Text = "ADF Feeder", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = checkBoxMargin };
         _settingsFlow.Controls.Add(_chkUseAdf);
         _toolTip.SetToolTip(_chkUseAdf, "Enable Automatic Document Feeder (ADF) if available");
 
-        _chkAutoEnhance = new CheckBox { Text = "Auto-Enhance", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = lblCheckbox };
+        _chkAutoEnhance = new CheckBox { Text = "Auto-Enhance", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = checkBoxMargin };
         _settingsFlow.Controls.Add(_chkAutoEnhance);
         _toolTip.SetToolTip(_chkAutoEnhance, "Automatically enhance contrast and readability");
 
-        _chkSearchable = new CheckBox { Text = "Searchable PDF", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = lblCheckbox };
+        _chkSearchable = new CheckBox { Text = "Searchable PDF", Checked = true, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = checkBoxMargin };
         _settingsFlow.Controls.Add(_chkSearchable);
         _toolTip.SetToolTip(_chkSearchable, "Embed OCR text layer to make PDFs searchable");
 
         // Off by default; only OnScanPage checks it, while auto-scan and recovery save every page.
-        _chkSkipBlank = new CheckBox { Text = "Skip Blank", Checked = false, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = lblCheckbox };
+        _chkSkipBlank = new CheckBox { Text = "Skip Blank", Checked = false, AutoSize = true, Font = new Font("Segoe UI", 10F), Margin = checkBoxMargin };
         _settingsFlow.Controls.Add(_chkSkipBlank);
         _toolTip.SetToolTip(_chkSkipBlank, "Skip pages detected as blank during scanning");
 
@@ -784,7 +784,7 @@ public class MainForm : Form
         };
 
         // User and credit cluster
-        var leftFlow = new FlowLayoutPanel
+        var userFlow = new FlowLayoutPanel
         {
             Dock = DockStyle.Right,
             AutoSize = true,
@@ -803,19 +803,19 @@ public class MainForm : Form
 
         // This flow is docked right and auto-sized, so the user and credit cluster hugs the right
         // edge and never wraps.
-        leftFlow.Controls.AddRange(new Control[] { _lblClientName, _lblCredits, _lblCreditsUsed, _lblLastScan });
-        _infoBar.Controls.Add(leftFlow);
+        userFlow.Controls.AddRange(new Control[] { _lblClientName, _lblCredits, _lblCreditsUsed, _lblLastScan });
+        _infoBar.Controls.Add(userFlow);
 
-        var fr = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoScroll = false, BackColor = Color.Transparent, Padding = new Padding(0) };
+        var sessionFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, AutoScroll = false, BackColor = Color.Transparent, Padding = new Padding(0) };
         // Reset at session start and set when a number is detected, entered, or recovered.
         _lblAadhaar = new Label { Text = "Aadhaar: Not detected", Font = new Font("Segoe UI", 10F, FontStyle.Bold), ForeColor = Colors.TextPrimary, AutoSize = true, Margin = new Padding(0, 2, 20, 0) };
-        fr.Controls.Add(_lblAadhaar);
+        sessionFlow.Controls.Add(_lblAadhaar);
         _lblPages = new Label { Text = "Pages Saved: 0", Font = new Font("Segoe UI", 10F), ForeColor = Colors.TextPrimary, AutoSize = true, Margin = new Padding(0, 2, 0, 0) };
-        fr.Controls.Add(_lblPages);
-        _infoBar.Controls.Add(fr);
+        sessionFlow.Controls.Add(_lblPages);
+        _infoBar.Controls.Add(sessionFlow);
         // Bringing the Fill panel to the front makes it dock last, so it takes only the space left
         // of the right-docked cluster.
-        fr.BringToFront();
+        sessionFlow.BringToFront();
 
         Controls.Add(_infoBar);
     }
